@@ -256,8 +256,9 @@ namespace PkiCache.Core
         /// <summary>
         /// Appends to the cache file only for new pairs not from the file, so reloading never
         /// duplicates lines. An address already covered by the wildcard entry is not added.
+        /// Returns false only when the append to the cache file failed.
         /// </summary>
-        private void AddToApprovedFingerprints(string fingerprint, string ipAddress, bool fromFile = false)
+        private bool AddToApprovedFingerprints(string fingerprint, string ipAddress, bool fromFile = false)
         {
             bool isModifiedFile = false;
 
@@ -274,8 +275,9 @@ namespace PkiCache.Core
             if (isModifiedFile)
             {
                 // Only the date is stored; the loader ignores this third field.
-                AddFingerprintToFile(fingerprint, ipAddress.ToString(), DateTime.Now);
+                return AddFingerprintToFile(fingerprint, ipAddress.ToString(), DateTime.Now);
             }
+            return true;
         }
 
         private bool AddFingerprintToFile(string fingerprint, string ipAddress, DateTime timeStamp)
@@ -312,16 +314,14 @@ namespace PkiCache.Core
         }
 
         /// <summary>
-        /// Returns true when nothing was added because the pair was already approved, and also when
-        /// the file write failed, since AddFingerprintToFile reports that by return value, not by
-        /// throwing.
+        /// Returns true when nothing was added because the pair was already approved, and false
+        /// when the write to the cache file failed; the pair stays approved in memory either way.
         /// </summary>
         private bool Cache(string fingerprint, string ipAddress)
         {
             try
             {
-                AddToApprovedFingerprints(fingerprint, ipAddress, false);
-                return true;
+                return AddToApprovedFingerprints(fingerprint, ipAddress, false);
             }
             catch (Exception e)
             {

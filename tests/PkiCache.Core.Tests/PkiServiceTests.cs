@@ -67,6 +67,16 @@ namespace PkiCache.Core.Tests
         }
 
         [Fact]
+        public void AcceptWithCachingOnAFolderThatCannotBeWrittenSaysWithoutCaching()
+        {
+            PkiService service = new PkiService(Path.Combine(_folder, "missing"));
+
+            string result = service.ProcessFingerprint(FINGERPRINT, IP_ADDRESS, true, true, new PkiParentProcessDetails("Tool"));
+
+            Assert.Contains("(without caching) using Tool", result);
+        }
+
+        [Fact]
         public void RejectAppendsTheNoteAndKeepsAnEarlierApproval()
         {
             PkiService service = new PkiService(_folder);
