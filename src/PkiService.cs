@@ -15,13 +15,13 @@ namespace PkiCache.Core
         /// Wildcard address entry; a fingerprint whose address list holds it is approved for every
         /// IP address.
         /// </summary>
-        private string _sharedFingerprint = IPAddress.Any.ToString(); 
+        private string _wildcardAddress = IPAddress.Any.ToString(); 
         private string _launchingProgram = ""; 
         /// <summary>
         /// Shared by all three built-in fingerprints, so adding to one entry's list would change
         /// all three.
         /// </summary>
-        private List<string> _sharedFingerprints;
+        private List<string> _sharedAddresses;
         private Dictionary<string, List<string>> _approvedFingerprints;
         private string _programDataObtanix;
         #endregion
@@ -50,12 +50,12 @@ namespace PkiCache.Core
             {
                 _programDataObtanix = programDataObtanix;
             }
-            _sharedFingerprints = new List<string> { _sharedFingerprint };
+            _sharedAddresses = new List<string> { _wildcardAddress };
             _approvedFingerprints = new Dictionary<string, List<string>>()
             {
-                {"ssh-dss 1024 d6:8d:0a:6b:b0:be:28:d4:60:b9:79:49:27:70:d3:4e", _sharedFingerprints },
-                {"ssh-rsa 1024 81:6d:97:d7:b4:b8:37:9e:ca:32:39:e4:4f:fd:3f:4f", _sharedFingerprints },
-                {"ssh-rsa 2048 13:01:fe:ad:4f:a3:b9:7c:f1:db:e1:c6:17:71:fb:2a", _sharedFingerprints }
+                {"ssh-dss 1024 d6:8d:0a:6b:b0:be:28:d4:60:b9:79:49:27:70:d3:4e", _sharedAddresses },
+                {"ssh-rsa 1024 81:6d:97:d7:b4:b8:37:9e:ca:32:39:e4:4f:fd:3f:4f", _sharedAddresses },
+                {"ssh-rsa 2048 13:01:fe:ad:4f:a3:b9:7c:f1:db:e1:c6:17:71:fb:2a", _sharedAddresses }
             };
             // Runs after the built-in entries exist, so file lines for those fingerprints only add
             // addresses to the shared list.
@@ -250,7 +250,7 @@ namespace PkiCache.Core
         {
             // A fingerprint matches when its list holds either the wildcard entry or this exact
             // address string; no address normalisation is done.
-            return (_approvedFingerprints.ContainsKey(fingerprint) && (_approvedFingerprints[fingerprint].Contains(_sharedFingerprint) || _approvedFingerprints[fingerprint].Contains(ipAddress)));
+            return (_approvedFingerprints.ContainsKey(fingerprint) && (_approvedFingerprints[fingerprint].Contains(_wildcardAddress) || _approvedFingerprints[fingerprint].Contains(ipAddress)));
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace PkiCache.Core
                 _approvedFingerprints.Add(fingerprint, new List<string> { ipAddress });
                 isModifiedFile = !fromFile;
             }
-            else if (!(_approvedFingerprints[fingerprint].Contains(_sharedFingerprint) || _approvedFingerprints[fingerprint].Contains(ipAddress)))
+            else if (!(_approvedFingerprints[fingerprint].Contains(_wildcardAddress) || _approvedFingerprints[fingerprint].Contains(ipAddress)))
             {
                 _approvedFingerprints[fingerprint].Add(ipAddress);
                 isModifiedFile = !fromFile;
