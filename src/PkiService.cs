@@ -275,7 +275,7 @@ namespace PkiCache.Core
             if (isModifiedFile)
             {
                 // Only the date is stored; the loader ignores this third field.
-                return AddFingerprintToFile(fingerprint, ipAddress.ToString(), DateTime.Now);
+                return AddFingerprintToFile(fingerprint, ipAddress, DateTime.Now);
             }
             return true;
         }
