@@ -370,7 +370,7 @@ namespace PkiCache.Core
 
         private string FormatRejectedMessage(string fingerprint, string ipAddress)
         {
-            return TheUser + " rejected the following " + FINGERPRINT_PAIR + UsingClause + ": (" + fingerprint + ", " + ipAddress + ")";
+            return TheUser + " " + REJECTED + " the following " + FINGERPRINT_PAIR + UsingClause + ": (" + fingerprint + ", " + ipAddress + ")";
         }
         #endregion
     }
